@@ -104,7 +104,6 @@ namespace Renvefen.DataAccess
 
             int numRowsInserted = 0;
             int rowCount = 0;
-            int returnValue;
 
             SqlCommand cmm = new SqlCommand();
             
@@ -114,7 +113,7 @@ namespace Renvefen.DataAccess
                 // compares against this list alone.
                 SqlCommandInitProps(cmm, "HolidayDatesStageDeleteAll");
                 SqlCommandSetConnection(cmm);
-                returnValue = cmm.ExecuteNonQuery(); 
+                cmm.ExecuteNonQuery(); 
 
                 // The same command and its open connection are reused, so the delete-all and the
                 // inserts run on one connection.
@@ -133,7 +132,7 @@ namespace Renvefen.DataAccess
                     // so its format must be one the server accepts.
                     pHolidayDate.Value = holDateItem.HolidayDate;
 
-                    returnValue = cmm.ExecuteNonQuery();
+                    cmm.ExecuteNonQuery();
 
                     // The procedure reports its own insert count through an output parameter;
                     // anything but exactly one row stops the load with rows already staged.
@@ -151,7 +150,7 @@ namespace Renvefen.DataAccess
                 cmm.Parameters.Clear();
                 SqlParameter pRowCount = cmm.Parameters.Add("@NumRows", SqlDbType.Int);
                 pRowCount.Direction = ParameterDirection.Output;
-                returnValue = cmm.ExecuteNonQuery();
+                cmm.ExecuteNonQuery();
                 rowCount = Convert.ToInt32(pRowCount.Value);
 
                 // An empty list passes only if the staging table is also empty after the
@@ -188,7 +187,7 @@ namespace Renvefen.DataAccess
                 pSuccess.Direction = ParameterDirection.Output;
                 // The @Success output is not read, so a failed load shows only through an
                 // exception or the queued messages.
-                int returnValue = cmm.ExecuteNonQuery();
+                cmm.ExecuteNonQuery();
             }
             finally
             {
